@@ -241,7 +241,7 @@ namespace ItemDisplayFix
 
             if (legacy == null) { log.LogError("LegacyResourcesAPI.Load tidak ditemukan."); return; }
 
-            int withModel = 0;
+            int repaired = 0;
             foreach (string name in bodies)
             {
                 try
@@ -255,8 +255,7 @@ namespace ItemDisplayFix
 
                     Component ml = body.GetComponent("ModelLocator");
                     if (ml == null) continue;
-                    object mt = GetMember(ml, "modelTransform");
-                    Transform modelTransform = mt as Transform;
+                    Transform modelTransform = GetMember(ml, "modelTransform") as Transform;
                     if (modelTransform == null) continue;
                     Component cm = modelTransform.GetComponent("CharacterModel");
                     if (cm == null) continue;
@@ -265,23 +264,23 @@ namespace ItemDisplayFix
 
                     // This counts rules whose missing follower prefab was loaded by address, not
                     // all prefabs collected.
-                    withModel += ProcessIdrs(idrs, loadAsync);
+                    repaired += ProcessIdrs(idrs, loadAsync);
                 }
                 catch (Exception e) { log.LogDebug(name + ": " + e.Message); }
             }
 
-            log.LogInfo("ItemDisplayFix: " + prefabs.Count + " model item ditemukan, " + withModel + " aturan display diperbaiki.");
+            log.LogInfo("ItemDisplayFix: " + prefabs.Count + " model item ditemukan, " + repaired + " aturan display diperbaiki.");
         }
 
         static int ProcessIdrs(UnityEngine.Object idrs, MethodInfo loadAsync)
         {
             int added = 0;
-            Array key = GetMember(idrs, "keyAssetRuleGroups") as Array;
-            if (key == null) return 0;
+            Array groups = GetMember(idrs, "keyAssetRuleGroups") as Array;
+            if (groups == null) return 0;
 
-            for (int i = 0; i < key.Length; i++)
+            for (int i = 0; i < groups.Length; i++)
             {
-                object kar = key.GetValue(i);
+                object kar = groups.GetValue(i);
                 object rg = GetMember(kar, "displayRuleGroup");
                 if (rg == null) continue;
                 Array rules = GetMember(rg, "rules") as Array;
