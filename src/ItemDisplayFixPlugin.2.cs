@@ -59,7 +59,7 @@ namespace ItemDisplayFix
                         if (df == null) continue;
                         // Only a parameterless static PopulateDisplays qualifies, because the
                         // prefix and postfix take no arguments from it.
-                        MethodInfo pd = t.GetMethod("PopulateDisplays", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic, null, new Type[0], null);
+                        MethodInfo pd = t.GetMethod("PopulateDisplays", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null);
                         if (pd == null) continue;
                         // The type is recorded before patching, so a type whose patch throws is
                         // not retried either.
@@ -212,13 +212,13 @@ namespace ItemDisplayFix
                         : new object[] { "Prefabs/CharacterBodies/" + name };
                     GameObject body = loadGen.Invoke(null, args) as GameObject;
                     if (body == null) continue;
-                    Component cm = body.GetComponent("ModelLocator");
-                    if (cm == null) continue;
-                    Transform model = GetMember(cm, "modelTransform") as Transform;
+                    Component ml = body.GetComponent("ModelLocator");
+                    if (ml == null) continue;
+                    Transform model = GetMember(ml, "modelTransform") as Transform;
                     if (model == null) continue;
-                    Component ci = model.GetComponent("CharacterModel");
-                    if (ci == null) continue;
-                    UnityEngine.Object idrs = GetMember(ci, "itemDisplayRuleSet") as UnityEngine.Object;
+                    Component cm = model.GetComponent("CharacterModel");
+                    if (cm == null) continue;
+                    UnityEngine.Object idrs = GetMember(cm, "itemDisplayRuleSet") as UnityEngine.Object;
                     if (idrs == null) continue;
                     added += ProcessIdrs(idrs, loadAsync);
                 }
